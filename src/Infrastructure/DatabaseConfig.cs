@@ -1,5 +1,4 @@
 using Mimerex.Context;
-using Mimerex.Context.Configuration;
 using Microsoft.Extensions.Configuration;
 using System.Threading;
 

@@ -1,0 +1,6 @@
+namespace Mimerex.Service.Repository;
+
+public interface IAzureAdTenantRepository
+{
+    string GetTenantId();
+}

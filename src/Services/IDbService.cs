@@ -1,0 +1,7 @@
+namespace Mimerex.Service.Services;
+
+public interface IDbService
+{
+    void CheckVersion();
+    int GetDbLocaleId();
+}
