@@ -74,12 +74,13 @@ public static class APIConfig
     {
         /// <summary>
         /// A flow with no organization set falls back to a cache keyed by the empty string, shared
-        /// by all such flows.
+        /// by all such flows. The name is prefixed, as MemoryCache refuses an empty name and
+        /// 'default'.
         /// </summary>
         public MemoryCache GetCache()
         {
             var organization = Organization.Value ?? string.Empty;
-            return CacheMap.GetOrAdd(organization, org => new MemoryCache(org));
+            return CacheMap.GetOrAdd(organization, org => new MemoryCache("Organization_" + org));
         }
         private static readonly ConcurrentDictionary<string, MemoryCache> CacheMap = new();
     }

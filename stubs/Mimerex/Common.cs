@@ -100,7 +100,7 @@ namespace Mimerex.API.Common
 
         private static void Set<T>(T value, [CallerMemberName] string name = null)
         {
-            var text = value is DateTime date ? date.ToString("o") : Convert.ToString(value, CultureInfo.InvariantCulture);
+            var text = value switch { null => null, DateTime date => date.ToString("o"), _ => Convert.ToString(value, CultureInfo.InvariantCulture) };
             using var scope = MimerexContext.GetConnectionScope();
             if (scope.Connection.Execute("UPDATE tDbProperty SET sDbPropertyValue = @text WHERE sDbPropertyName = @name", new { text, name }, scope.Transaction) == 0)
                 scope.Connection.Execute("INSERT INTO tDbProperty (sDbPropertyName, sDbPropertyValue) VALUES (@name, @text)", new { text, name }, scope.Transaction);

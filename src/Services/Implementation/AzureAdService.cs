@@ -49,9 +49,19 @@ public class AzureAdService : ServiceBase, IAzureAdService
         }
     }
 
+    /// <summary>
+    /// False when no Entra application is configured, like IsTenantIdConfigured.
+    /// </summary>
     public bool ShouldUseAADLogin()
     {
-        return !string.IsNullOrEmpty(GetClientId());
+        try
+        {
+            return !string.IsNullOrEmpty(GetClientId());
+        }
+        catch (InvalidOperationException)
+        {
+            return false;
+        }
     }
 
     public IWebServiceAuthenticationProvider GetApiAuthProvider()
