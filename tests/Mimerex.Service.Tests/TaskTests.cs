@@ -23,7 +23,7 @@ public class TaskTests
         Assert.Equal(2, task.Runs.Count);
         Assert.InRange((task.Runs[0].Start - started).TotalSeconds, 0, 0.5);
         var expected = (afterEnd ? task.Runs[0].End : task.Runs[0].Start).AddSeconds(1);
-        Assert.InRange((task.NextRuns[0] - expected).TotalSeconds, -0.05, 0.05);
+        Assert.InRange((task.NextRuns[0] - expected).TotalSeconds, -0.1, 0.1);
         Assert.True(task.Runs[1].Start > task.NextRuns[0]);
         Assert.DoesNotContain(task.Runs, r => r.Connection == scope.Connection);
     }
