@@ -166,7 +166,6 @@ public sealed class TdsServer : IDisposable
             switch (types[i])
             {
                 case "INT": reply.Write(new byte[] { 0x26, 4 }); break;
-                case "BIGINT": reply.Write(new byte[] { 0x26, 8 }); break;
                 case "BIT": reply.Write(new byte[] { 0x68, 1 }); break;
                 case "DATETIME": reply.Write(new byte[] { 0x6F, 8 }); break;
                 default: reply.Write((byte)0xE7); reply.Write((ushort)8000); reply.Write(Collation); break;
@@ -190,8 +189,7 @@ public sealed class TdsServer : IDisposable
         string type;
         try { type = reader.GetDataTypeName(i).ToUpperInvariant(); }
         catch (InvalidOperationException) { type = ""; }
-        return type.StartsWith("DATETIME") ? "DATETIME" : type == "BIT" ? "BIT" : type == "INT" ? "INT"
-            : type.StartsWith("INT") || type == "BIGINT" ? "BIGINT" : "NVARCHAR";
+        return type.StartsWith("DATETIME") ? "DATETIME" : type == "BIT" ? "BIT" : type.StartsWith("INT") ? "INT" : "NVARCHAR";
     }).ToArray();
 
     private static void WriteValue(BinaryWriter w, string type, object value)
@@ -204,7 +202,6 @@ public sealed class TdsServer : IDisposable
         switch (type)
         {
             case "INT": w.Write((byte)4); w.Write(Convert.ToInt32(value)); break;
-            case "BIGINT": w.Write((byte)8); w.Write(Convert.ToInt64(value)); break;
             case "BIT": w.Write((byte)1); w.Write(Convert.ToBoolean(value)); break;
             case "DATETIME":
                 var date = (DateTime)value;
