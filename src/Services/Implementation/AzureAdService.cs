@@ -133,8 +133,7 @@ public class AzureAdService : ServiceBase, IAzureAdService
             // Blocks on the async MSAL call. Reusing the cached client lets MSAL's in-memory token
             // cache serve a token until it expires.
             var result = app.AcquireTokenForClient(new[] { scope }).ExecuteAsync().Result;
-            string authorization = result.CreateAuthorizationHeader();
-            return authorization;
+            return result.CreateAuthorizationHeader();
         }
 
         IConfidentialClientApplication GetApp(IWebServiceAuthenticationProvider.ApplicationType applicationType = IWebServiceAuthenticationProvider.ApplicationType.AlvTmp)
@@ -154,9 +153,7 @@ public class AzureAdService : ServiceBase, IAzureAdService
 
         IConfidentialClientApplication CreateClientInner(IWebServiceAuthenticationProvider.ApplicationType applicationType)
         {
-            var providerAndConfiguration = GetConfigurationProvider(applicationType);
-
-            var config = providerAndConfiguration.GetAadSetting();
+            var config = GetConfigurationProvider(applicationType).GetAadSetting();
             var options = new ConfidentialClientApplicationOptions()
             {
                 ClientId = config.ApplicationId,
@@ -165,11 +162,9 @@ public class AzureAdService : ServiceBase, IAzureAdService
                 ClientName = AzureAdClientName,
             };
 
-            var app = ConfidentialClientApplicationBuilder
+            return ConfidentialClientApplicationBuilder
                 .CreateWithApplicationOptions(options)
                 .Build();
-
-            return app;
         }
 
         public AadSetting GetAadSetting(IWebServiceAuthenticationProvider.ApplicationType applicationType = IWebServiceAuthenticationProvider.ApplicationType.AlvTmp)
@@ -187,7 +182,7 @@ public class AzureAdService : ServiceBase, IAzureAdService
 
         private string GetSecret()
         {
-            return this.serviceInstance.configuration["AAD_ClientSecret"];
+            return this.serviceInstance.configuration[ConfigurationNames.ClientSecret];
         }
 
         /// <summary>
@@ -196,13 +191,12 @@ public class AzureAdService : ServiceBase, IAzureAdService
         /// </summary>
         public AadSetting GetAadSetting()
         {
-            AadSetting config = new()
+            return new AadSetting
             {
                 TenantId = serviceInstance.GetTenantId(),
                 ApplicationId = serviceInstance.GetClientId(),
                 Secret = GetSecret()
             };
-            return config;
         }
 
         /// <summary>
@@ -232,18 +226,17 @@ public class AzureAdService : ServiceBase, IAzureAdService
 
             protected virtual string GetClientSecret()
             {
-                return this.serviceInstance.configuration["AAD_ClientSecret"];
+                return this.serviceInstance.configuration[ConfigurationNames.ClientSecret];
             }
 
             public AadSetting GetAadSetting()
             {
-                AadSetting config = new()
+                return new AadSetting
                 {
                     TenantId = GetTenantId(),
                     ApplicationId = GetApplicationId(),
                     Secret = GetClientSecret()
                 };
-                return config;
             }
         }
 
