@@ -10,7 +10,7 @@ namespace Mimerex.Service.Utils
     internal class LogHelper
     {
         /// <summary>
-        /// Adds section to Execption data with properties of tHdSection
+        /// Adds section to Exception data with properties of tHdSection
         /// </summary>
         /// <param name="sectionInfo">Section to get properties from</param>
         /// <param name="exception">Exception object in which to add properties</param>
@@ -18,11 +18,11 @@ namespace Mimerex.Service.Utils
         {
             // Every public property of the section is added; Data.Add throws if the exception
             // already holds a key with the same property name.
-            PropertyInfo[] sectionAttributes = sectionInfo.GetType().GetProperties();
+            PropertyInfo[] sectionProperties = sectionInfo.GetType().GetProperties();
 
-            foreach (PropertyInfo sectionA in sectionAttributes)
+            foreach (PropertyInfo sectionProperty in sectionProperties)
             {
-                String elementName = sectionA.Name;
+                String elementName = sectionProperty.Name;
 
                 // The two secret properties are matched by exact name and masked; any other
                 // property, including new secret ones, is written in clear.
@@ -36,7 +36,7 @@ namespace Mimerex.Service.Utils
                 }
                 else
                 {
-                    exception.Data.Add(elementName, sectionA.GetValue(sectionInfo, null));
+                    exception.Data.Add(elementName, sectionProperty.GetValue(sectionInfo, null));
                 }
             }
         }
